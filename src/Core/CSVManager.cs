@@ -1,5 +1,4 @@
 using System;
-using SyncAzureCloud.Model.CSV;
 using System.IO;
 using System.Text;
 using System.Security;

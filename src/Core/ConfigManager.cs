@@ -78,7 +78,7 @@ namespace SyncAzureCloud.Core
         public string LOGGER_LEVEL;
         public string LICENSE;
         public string DELTA_TIMER_IN_MIN;
-        public object CONNECTIONS;
+        public dynamic CONNECTIONS;
         public Dictionary<string, string> API_VERSIONS = new Dictionary<string, string>();
 
         ///////////////////////////////////////////////////////////////////////////////////////
