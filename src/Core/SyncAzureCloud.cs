@@ -1506,11 +1506,11 @@ namespace SyncAzureCloud.Core
                             //Create a New element and make the validations to get al the values and attributes for each response.
                             Element elemento = MakeElement(mainAttributes);
                             counterElementsWritenToCsv++;
-                            // After 2000 elements the counter goes back to 0 and the file number
-                            // goes up, so a new path is used for following elements.
+                            // After 2000 elements the file number goes up and the counter starts
+                            // again at 1, so this element makes the new file and its header.
                             if (counterElementsWritenToCsv > 2000)
                             {
-                                counterElementsWritenToCsv = 0;
+                                counterElementsWritenToCsv = 1;
                                 counterCSV++;
                             }
                             counterElementsFindDB = ProcessAndSendElement(resource, counterElementsFindDB, mainAttributes, elemento, new List<TagValue>(), attributeParams, tagValueParams, counterElementsWritenToCsv, counterCSV);
