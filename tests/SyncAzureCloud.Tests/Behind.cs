@@ -79,6 +79,22 @@ namespace SyncAzureCloud.Tests
             Directory.Delete(CsvFolder, true);
         }
 
+        public static string LogFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "log-" + DateTime.Now.ToString("yyyy-MM-dd") + ".log");
+
+        /// <summary>What the service logs while action runs, after waiting up to ten seconds for until to be logged.</summary>
+        public static string Logged(Action action, string until = "")
+        {
+            long before = File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
+            action();
+            string written = File.ReadAllText(LogFile).Substring((int)before);
+            for (int wait = 0; wait < 100 && !written.Contains(until); wait++)
+            {
+                System.Threading.Thread.Sleep(100);
+                written = File.ReadAllText(LogFile).Substring((int)before);
+            }
+            return written;
+        }
+
         /// <summary>The Azure stand-in at internal.config's address, on the shipped data or on data.</summary>
         public static AzureStandIn Azure(JObject data = null)
         {
