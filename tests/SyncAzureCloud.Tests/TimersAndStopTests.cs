@@ -27,6 +27,9 @@ namespace SyncAzureCloud.Tests
             }
             finally
             {
+                // A reading stopped by a bad line leaves its reader to the finalizer.
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
                 foreach (var file in originals)
                 {
                     if (file.Value == null) File.Delete(file.Key); else File.WriteAllText(file.Key, file.Value);
