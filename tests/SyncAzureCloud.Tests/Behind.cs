@@ -23,6 +23,7 @@ namespace SyncAzureCloud.Tests
         public readonly CSVManager csvm;
         public readonly LogPuller lp;
         public readonly Core.SyncAzureCloud sAc;
+        private IConnection probe;
         public readonly string CsvFolder = Path.Combine(Path.GetTempPath(), "sac-csv-" + Guid.NewGuid().ToString("N"));
 
         public Behind(Action<ConfigManager> settings = null)
@@ -68,13 +69,16 @@ namespace SyncAzureCloud.Tests
             return messages;
         }
 
+        /// <summary>A channel of the test's own, on a connection closed with this helper.</summary>
         public IModel NewChannel()
         {
-            return new ConnectionFactory { HostName = cm.MQ_HOSTNAME, UserName = cm.MQ_USERNAME, Password = cm.MQ_PASSWORD }.CreateConnection().CreateModel();
+            probe = probe ?? new ConnectionFactory { HostName = cm.MQ_HOSTNAME, UserName = cm.MQ_USERNAME, Password = cm.MQ_PASSWORD }.CreateConnection();
+            return probe.CreateModel();
         }
 
         public void Dispose()
         {
+            probe?.Close();
             rbMQ.CloseRabbitConnection();
             Directory.Delete(CsvFolder, true);
         }
