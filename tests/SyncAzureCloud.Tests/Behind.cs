@@ -123,6 +123,12 @@ namespace SyncAzureCloud.Tests
 
         public Repository(Behind behind)
         {
+            // Elements are due in the current hour: keep a test's run inside one hour.
+            DateTime now = DateTime.Now;
+            if (now.Minute == 59 && now.Second >= 45)
+            {
+                System.Threading.Thread.Sleep(TimeSpan.FromSeconds(61 - now.Second));
+            }
             this.behind = behind;
             foreach (string table in new[] { "t_object", "t_objectproperties", "t_connector" })
             {

@@ -8,7 +8,7 @@ namespace SyncAzureCloud.Tests
     {
         private const string ByGroup = "subscriptions/resourceGroups/providers";
         private const string Nested = ByGroup + "/[nested-list]/[nested-attribute]";
-        private static readonly string ThisHour = DateTime.Now.ToString("dd/MM/yyyy HH:00:00");
+        private static string ThisHour => DateTime.Now.ToString("dd/MM/yyyy HH:00:00");
 
         [Fact]
         public void GroupedSyncOnMariaDbPublishesEveryElementToTheQueue()

@@ -9,7 +9,7 @@ namespace SyncAzureCloud.Tests
     public class SimpleSyncTests
     {
         private const string Guid1 = "{0A000000-0000-4000-8000-000000000001}";
-        private static readonly string ThisHour = DateTime.Now.ToString("dd/MM/yyyy HH:00:00");
+        private static string ThisHour => DateTime.Now.ToString("dd/MM/yyyy HH:00:00");
 
         private static string[] Lines(string text)
         {
