@@ -152,10 +152,7 @@ namespace AzureStub
                 return 401;
             }
             string token = Guid.NewGuid().ToString("N");
-            lock (issuedTokens)
-            {
-                issuedTokens.Add(token);
-            }
+            issuedTokens.Add(token);
             body = new JObject { ["token_type"] = "Bearer", ["expires_in"] = 3599, ["access_token"] = token }.ToString();
             return 200;
         }
