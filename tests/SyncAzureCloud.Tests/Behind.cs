@@ -99,12 +99,16 @@ namespace SyncAzureCloud.Tests
             return written;
         }
 
-        /// <summary>The Azure stand-in at internal.config's address, on the shipped data or on data.</summary>
-        public static AzureStandIn Azure(JObject data = null)
+        /// <summary>
+        /// The Azure stand-in at internal.config's address, on the shipped data, or on objects
+        /// with the shipped identity.
+        /// </summary>
+        public static AzureStandIn Azure(JArray objects = null, int pageSize = 100)
         {
             string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "azure-data.json");
-            if (data != null)
+            if (objects != null)
             {
+                var data = new JObject { ["pageSize"] = pageSize, ["credentials"] = JObject.Parse(File.ReadAllText(file))["credentials"], ["objects"] = objects };
                 file = Path.GetTempFileName();
                 File.WriteAllText(file, data.ToString());
             }

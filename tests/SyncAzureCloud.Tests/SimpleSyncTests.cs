@@ -46,9 +46,7 @@ namespace SyncAzureCloud.Tests
         {
             var resource = JObject.Parse(@"{id:'/subscriptions/s1/resourceGroups/rg-tags/providers/Microsoft.Web/sites/app-tags', name:'app-tags', location:'northeurope',
                 properties:{resourceGroup:'rg-tags', price:'12.5', cost:'$120', created:'2024-03-05 10:15:00', state:'Running', hostNames:[{name:'a.example.net'},{name:'b.example.net'}]}}");
-            var data = new JObject { ["credentials"] = JArray.Parse("[{tenant:'tenant-local',clientId:'client-local',clientSecret:'secret-local'}]"),
-                ["objects"] = new JArray(JObject.Parse("{id:'/subscriptions/s1', subscriptionId:'s1'}"), resource) };
-            using (Behind.Azure(data))
+            using (Behind.Azure(new JArray(JObject.Parse("{id:'/subscriptions/s1', subscriptionId:'s1'}"), resource)))
             using (var b = new Behind(cm => cm.OPERATION_MODE = "QUEUE"))
             {
                 var repo = new Repository(b);
@@ -90,8 +88,7 @@ namespace SyncAzureCloud.Tests
             {
                 objects.Add(new JObject { ["id"] = "/subscriptions/s1/resourceGroups/g/providers/Microsoft.Web/sites/site" + i, ["name"] = "site" + i });
             }
-            var data = new JObject { ["pageSize"] = 1000, ["credentials"] = JArray.Parse("[{tenant:'tenant-local',clientId:'client-local',clientSecret:'secret-local'}]"), ["objects"] = objects };
-            using (Behind.Azure(data))
+            using (Behind.Azure(objects, pageSize: 1000))
             using (var b = new Behind())
             {
                 var repo = new Repository(b);
