@@ -43,7 +43,8 @@ namespace SyncAzureCloud
         /// <summary>
         /// Runs one sync pass. Stopping first keeps a slow pass from overlapping the next tick, and
         /// the interval is recomputed afterwards so the run stays on the configured minute of each
-        /// hour.
+        /// hour. A failed pass, or a minute setting that gives no interval, is logged and the timer
+        /// is started again all the same (with its last interval in the second case).
         /// </summary>
         void TimerDatabaseElapsed(object sender, ElapsedEventArgs a)
         {
@@ -52,9 +53,23 @@ namespace SyncAzureCloud
 
             timerMain.Stop();
 
-            sAc.GetElementsToSync(dbm);
+            try
+            {
+                sAc.GetElementsToSync(dbm);
+            }
+            catch (Exception ex)
+            {
+                cm.logger.log("ERROR", "When main timer elapsed: " + ex.Message + " | " + ex.StackTrace, 0);
+            }
 
-            timerMain.Interval = TimeExec();
+            try
+            {
+                timerMain.Interval = TimeExec();
+            }
+            catch (Exception ex)
+            {
+                cm.logger.log("ERROR", "TimeExec: DELTA_TIMER_IN_MIN value is not a minute: " + ex.Message, 0);
+            }
             timerMain.Start();
 
         }
@@ -206,16 +221,14 @@ namespace SyncAzureCloud
         /// <summary>
         /// Returns milliseconds until minute DELTA_TIMER_IN_MIN, second 10, of the next hour.
         /// Example: value "15" at 10:40:00 gives 11:15:10, so 2,110,000 ms; at 10:05:00 it also
-        /// gives 11:15:10, not 10:15:10. A non-numeric value makes int.Parse throw, and a value
-        /// outside 0-59 makes the DateTime constructor throw.
+        /// gives 11:15:10, not 10:15:10. An empty setting gives an hour. A non-numeric value makes
+        /// int.Parse throw, and a value outside 0-59 makes the DateTime constructor throw.
         /// </summary>
         private double TimeExec()
         {
             cm.logger.log("DEBUG", "start TimeExec", 0);
 
             DateTime insNowDT = DateTime.Now;
-            // Starts as "now", so an empty setting leaves the delay at about zero instead of an
-            // hour.
             DateTime insNextExecDT = DateTime.Now;
             if (!(cm.DELTA_TIMER_IN_MIN is null) && cm.DELTA_TIMER_IN_MIN != "")
             {
@@ -223,6 +236,7 @@ namespace SyncAzureCloud
             }
             else
             {
+                insNextExecDT = insNowDT.AddHours(1);
                 cm.logger.log("ERROR", "TimeExec: DELTA_TIMER_IN_MIN value is empty in .config file setup", 0);
             }
             double insMiliSecondDT = insNextExecDT.Subtract(insNowDT).TotalMilliseconds;
@@ -231,17 +245,17 @@ namespace SyncAzureCloud
             return insMiliSecondDT;
         }
         /// <summary>
-        /// The queue connection is closed before the timers stop, so a tick that fires in between
-        /// can still reach a closed connection.
+        /// The timers stop before the queue connection is closed, so no tick due in between reaches
+        /// a closed connection.
         /// </summary>
         protected override void OnStop()
         {
-            rbMQ.CloseRabbitConnection();
-
             timerMain.Stop();
             timerLogs.Stop();
             timerConfigManager.Stop();
             timerLicensing.Stop();
+
+            rbMQ.CloseRabbitConnection();
             cm.logger.log("DEBUG", "Timer stopped", 0);
             cm.logger.log("INFO", "Service Stopped", 0);
         }

@@ -79,7 +79,8 @@ namespace SyncAzureCloud.Core
 
         /// <summary>
         /// Builds Name, Type, Stereotype, then one cell per key in TagValuesKey order, taking the
-        /// first matching TagValue; an empty Value falls back to Notes.
+        /// first matching TagValue; an empty Value falls back to Notes, and a key with no TagValue
+        /// gets an empty cell.
         /// </summary>
         public string MakeCSVLine(Element element, string separator) {
         
@@ -90,19 +91,20 @@ namespace SyncAzureCloud.Core
             int CountTags = 0;
             foreach (string hashTag in element.TagValuesKey)
             {
+                string cell = "";
                 foreach (TagValue tagValue in element.TagValues)
                 {
                     if (tagValue.Tag == hashTag)
                     {
-                        lineToStore += (String.IsNullOrEmpty(tagValue.Value) ? ValidateCSVValue(tagValue.Notes) + separator : ValidateCSVValue(tagValue.Value) + separator);
-                        CountTags++;
+                        cell = (String.IsNullOrEmpty(tagValue.Value) ? ValidateCSVValue(tagValue.Notes, separator) : ValidateCSVValue(tagValue.Value, separator));
                         break;
                     }
                 }
+                lineToStore += cell + separator;
+                CountTags++;
             }
 
-            // Drops the trailing one-character separator only when every key matched. If a key has
-            // no TagValue, the row keeps its trailing separator and has fewer cells than the
+            // Drops the trailing one-character separator, so the row has as many cells as the
             // header.
             lineToStore = (TagCount==CountTags) ? lineToStore.Substring(0, lineToStore.Length - 1) : lineToStore;
             return lineToStore;
@@ -120,22 +122,13 @@ namespace SyncAzureCloud.Core
                 elementLine = "Name"+separator+"Type"+ separator + "Stereotype" + separator;
 
 
-                //tags
+                //tags: one cell per key, as in MakeCSVLine, whether or not a TagValue matches it
 				int TagCount = element.TagValuesKey.Count;
 				int CountTags = 0;
                 foreach (String hashTag in element.TagValuesKey)
 				{
-					foreach (TagValue tagValue in element.TagValues)
-					{
-						if (tagValue.Tag == hashTag)
-						{
-                            // Header tag cells always end in ";" whatever separator was passed, so
-                            // the final trim assumes a one-character separator.
-                            elementLine += ValidateCSVValue(tagValue.Tag) + ";";   
-							CountTags++;
-							break;
-						}
-					}
+                    elementLine += ValidateCSVValue(hashTag, separator) + separator;
+					CountTags++;
 				}
 				
 				elementLine = (TagCount==CountTags) ? elementLine.Substring(0, elementLine.Length - 1) : elementLine;
@@ -152,12 +145,12 @@ namespace SyncAzureCloud.Core
         }
 
         /// <summary>
-        /// Wraps values containing ';' or a tab in single quotes so they read as one cell. It
-        /// throws on null, so a tag whose Value and Notes are both null fails here.
+        /// Wraps values containing ';', a tab or the separator in single quotes so they read as one
+        /// cell. It throws on null, so a tag whose Value and Notes are both null fails here.
         /// </summary>
-        public string ValidateCSVValue(string csvValue)
+        public string ValidateCSVValue(string csvValue, string separator)
         {
-            if (csvValue.Contains(";") || csvValue.Contains("\t"))
+            if (csvValue.Contains(";") || csvValue.Contains("\t") || csvValue.Contains(separator))
             {
                 csvValue = "\'" + csvValue + "\'";
             }

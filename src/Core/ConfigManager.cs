@@ -91,33 +91,38 @@ namespace SyncAzureCloud.Core
         /// <param name="procesLineMethod"></param>
         private void OpenFile(string file, int procesLineMethod)
         {
-            // Any exception, including a line without '=', stops reading at that point; fields
-            // already assigned keep their values and later lines are skipped.
+            // A line that can't be read, such as one without '=', is logged and skipped, and the
+            // later lines are still read. The reader is closed whatever happens.
             try
             {
                 string line;
-                // If ReadLine throws, Close is never reached and the reader stays open until
-                // finalized.
-                StreamReader conffile = new StreamReader(file);
-
-                line = conffile.ReadLine();
-                while (line != null)
+                using (StreamReader conffile = new StreamReader(file))
                 {
-                    line = line.Trim();
-                    
-                    // 1 selects ProcessLine and 2 selects ProcessLineDictionary; any other value
-                    // reads the file and ignores every line.
-                    if (procesLineMethod == 1)
-                    {
-                        ProcessLine(line);
-                    }else if (procesLineMethod== 2)
-                    {
-                        ProcessLineDictionary(line);
-                    }
                     line = conffile.ReadLine();
+                    while (line != null)
+                    {
+                        line = line.Trim();
+
+                        // 1 selects ProcessLine and 2 selects ProcessLineDictionary; any other value
+                        // reads the file and ignores every line.
+                        try
+                        {
+                            if (procesLineMethod == 1)
+                            {
+                                ProcessLine(line);
+                            }else if (procesLineMethod== 2)
+                            {
+                                ProcessLineDictionary(line);
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            // Only the constructor reads the files, before the logger exists.
+                            DefaultLog("When opening configuration file: " + e.Message + " | " + e.StackTrace);
+                        }
+                        line = conffile.ReadLine();
+                    }
                 }
-                
-                conffile.Close();
             }
             catch (Exception e)
             {
@@ -146,7 +151,7 @@ namespace SyncAzureCloud.Core
                 String[] tokens = line.Split(new[] { '=' }, 2);
                 field = tokens[0];
                 // A non-comment line with no '=' gives a single token, and this index throws
-                // IndexOutOfRangeException, which OpenFile catches.
+                // IndexOutOfRangeException, which OpenFile logs before it reads on.
                 value = tokens[1];
                 field = field.Trim();
                 value = value.Trim();
@@ -253,9 +258,8 @@ namespace SyncAzureCloud.Core
 
                 if (dicionary)
                 {
-                    // Dictionary.Add throws on a duplicate key, which aborts the rest of the
-                    // internal file through OpenFile's catch.
-                    API_VERSIONS.Add(field, value);
+                    // A repeated key overwrites, so the last occurrence wins, as in ProcessLine.
+                    API_VERSIONS[field] = value;
                 }
             }
         }
@@ -316,9 +320,10 @@ namespace SyncAzureCloud.Core
            
             foreach (String line in oldConfigLines)
             {
-                // Old lines are not trimmed, so an indented "#" line is treated as a setting; a
-                // line without '=' throws at tokens[1], and a duplicate key throws at Add.
-                if (!line.Equals("") && !line.StartsWith("#"))
+                // Old lines are checked trimmed, so an indented "#" line is a comment; a line
+                // without '=' throws at tokens[1], and a repeated key keeps its last value, as
+                // the loader does.
+                if (!line.Trim().Equals("") && !line.Trim().StartsWith("#"))
                 {
                     string field = null;
                     string value = null;
@@ -327,7 +332,7 @@ namespace SyncAzureCloud.Core
                     value = tokens[1];
                     field = field.Trim();
                     value = value.Trim();
-                    oldConfigProps.Add(field, value);
+                    oldConfigProps[field] = value;
                 }
             }
 

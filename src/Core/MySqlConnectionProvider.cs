@@ -50,23 +50,23 @@ namespace SyncAzureCloud.Core
             // Using 'as' means a non-MySQL connection gives a null connection here, and execution
             // then fails and is logged.
             MySqlConnection mySqlConnection = connection as MySqlConnection;
-            MySqlCommand mySqlCommand = new MySqlCommand(query, mySqlConnection);
-            try
+            // Disposed on success and on failure.
+            using (MySqlCommand mySqlCommand = new MySqlCommand(query, mySqlConnection))
             {
-                mySqlCommand.ExecuteNonQuery();
-                // Disposed only on success; on failure the command is left to the garbage
-                // collector.
-                mySqlCommand.Dispose();
-                logger.log("DEBUG", "MySqlConnectionProvider Database update successful");
+                try
+                {
+                    mySqlCommand.ExecuteNonQuery();
+                    logger.log("DEBUG", "MySqlConnectionProvider Database update successful");
 
-            }
-            catch (Exception e)
-            {
-                logger.log("ERROR", "MySqlConnectionProvider-Exception  Can not update the database :" + e);
-                logger.log("ERROR", "Query is:" + query);
+                }
+                catch (Exception e)
+                {
+                    logger.log("ERROR", "MySqlConnectionProvider-Exception  Can not update the database :" + e);
+                    logger.log("ERROR", "Query is:" + query);
 
-                throw new System.Exception();
+                    throw new System.Exception();
 
+                }
             }
         }
 

@@ -141,14 +141,15 @@ namespace SyncAzureCloud.Core
         }
 
         /// <summary>
-        /// The command is left undisposed on success because the returned reader depends on it. The
-        /// caller must dispose the reader.
+        /// The command is left undisposed on success because the returned reader depends on it, and
+        /// disposed on failure. The caller must dispose the reader.
         /// </summary>
         IDataReader IDatabaseConnection.ExecuteQueryWithParams(string query, Dictionary<string, object> parameters, IDbConnection connection)
         {
+            IDbCommand cmd = null;
             try
             {
-                var cmd = connection.CreateCommand();
+                cmd = connection.CreateCommand();
                 cmd.CommandText = query;
                 cmd.CommandTimeout = 60;
 
@@ -166,6 +167,7 @@ namespace SyncAzureCloud.Core
             }
             catch (Exception e)
             {
+                cmd?.Dispose();
                 logger.log("ERROR", "PostgreSqlConnectionProvider-Exception Can not execute parameterized query: " + e?.ToString(), 0);
                 LogTruncatedQuery(query);
                 throw new Exception("Error in PostgreSQL parameterized Query", e);

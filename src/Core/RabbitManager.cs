@@ -71,9 +71,9 @@ namespace SyncAzureCloud.Core
                 }
                 else if(cm.MQ_AUTH_TYPE == "REMOTE")
                 {
-                    // In REMOTE mode, the username and password go into the URI unescaped, so
-                    // reserved URI characters in them change how the URI parses.
-                    factory.Uri = new Uri("amqps://" + this.cm.MQ_USERNAME + ":" + this.cm.MQ_PASSWORD + "@" + this.cm.MQ_HOSTNAME + ":" + cm.MQ_PORT + "/");
+                    // In REMOTE mode, the username and password are escaped into the URI, so
+                    // reserved URI characters in them stay part of them.
+                    factory.Uri = new Uri("amqps://" + Uri.EscapeDataString(this.cm.MQ_USERNAME) + ":" + Uri.EscapeDataString(this.cm.MQ_PASSWORD) + "@" + this.cm.MQ_HOSTNAME + ":" + cm.MQ_PORT + "/");
                 }
                 
                 var connection = factory.CreateConnection();

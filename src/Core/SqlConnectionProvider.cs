@@ -57,21 +57,21 @@ namespace SyncAzureCloud.Core
         void IDatabaseConnection.ExecuteNonQuery(string query, IDbConnection connection)
         {
             var sqlconnection = connection as SqlConnection;
-            // Dispose runs only on success. On failure, the command is left for the garbage
-            // collector.
-            var sqlCommand = new SqlCommand(query, sqlconnection);
-            try
+            // Disposed on success and on failure.
+            using (var sqlCommand = new SqlCommand(query, sqlconnection))
             {
-                sqlCommand.ExecuteNonQuery();
-                sqlCommand.Dispose();
-                logger.log("DEBUG", "SqlConnectionProvider Database update successful", 0);
-            }
-            catch (Exception e)
-            {
-                logger.log("ERROR", "SqlConnectionProvider-Exception  Can not update the database :" + e, 0);
-                // The full query is logged with no length cap, unlike the parameterized methods.
-                logger.log("ERROR", "Query is:" + query, 0);
-                throw new Exception();
+                try
+                {
+                    sqlCommand.ExecuteNonQuery();
+                    logger.log("DEBUG", "SqlConnectionProvider Database update successful", 0);
+                }
+                catch (Exception e)
+                {
+                    logger.log("ERROR", "SqlConnectionProvider-Exception  Can not update the database :" + e, 0);
+                    // The full query is logged with no length cap, unlike the parameterized methods.
+                    logger.log("ERROR", "Query is:" + query, 0);
+                    throw new Exception();
+                }
             }
         }
 
@@ -160,6 +160,8 @@ namespace SyncAzureCloud.Core
             }
             catch (Exception e)
             {
+                // The command is kept only for a reader that was returned.
+                sqlCommand.Dispose();
                 logger.log("ERROR", "SqlConnectionProvider-Exception Can not execute the parameterized query: " + e, 0);
                 if (query.Length > 3000)
                     logger.log("ERROR", "Query was truncated at 3000 characters: " + query.Substring(0, 3000), 0);

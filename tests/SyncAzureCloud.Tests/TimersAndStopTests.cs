@@ -27,9 +27,6 @@ namespace SyncAzureCloud.Tests
             }
             finally
             {
-                // A reading stopped by a bad line leaves its reader to the finalizer.
-                GC.Collect();
-                GC.WaitForPendingFinalizers();
                 foreach (var file in originals)
                 {
                     if (file.Value == null) File.Delete(file.Key); else File.WriteAllText(file.Key, file.Value);
@@ -49,8 +46,8 @@ namespace SyncAzureCloud.Tests
                 Assert.Equal("Server=h;Uid=u;Pwd=p=q", cm.DB_CONNECTION_STRING);
                 Assert.Equal("5673", cm.MQ_PORT);
                 Assert.Equal("ZenrorioHUBExchange", cm.MQ_EXCHANGE_NAME);
-                // A line without "=" stops the reading: what follows it keeps its default.
-                Assert.Null(cm.OPERATION_MODE);
+                // A line without "=" is skipped: what follows it is still read.
+                Assert.Equal("CSV", cm.OPERATION_MODE);
                 Assert.Equal("http://token.example/", cm.CLIENT_TOKEN);
                 Assert.Equal("http://resources.example/", cm.CLIENT_RESOURCES);
                 Assert.Equal(new[] { "Microsoft.Web/sites", "subscriptions" }, cm.API_VERSIONS.Keys.OrderBy(k => k, StringComparer.Ordinal));
@@ -105,18 +102,44 @@ namespace SyncAzureCloud.Tests
             Assert.False(cm.LICENSED);
         }
 
-        [Fact]
-        public void NextSyncIsAtMinuteDeltaOfTheNextHour()
+        [Theory]
+        [InlineData("15")]
+        [InlineData("")]
+        public void NextSyncIsAtMinuteDeltaOfTheNextHour(string minute)
         {
             var service = new SyncAzureCloudService();
-            var cm = new ConfigManager { DELTA_TIMER_IN_MIN = "15" };
+            var cm = new ConfigManager { DELTA_TIMER_IN_MIN = minute };
             typeof(SyncAzureCloudService).GetField("cm", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, cm);
             DateTime now = DateTime.Now;
 
             var ms = (double)typeof(SyncAzureCloudService).GetMethod("TimeExec", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
 
-            DateTime expected = new DateTime(now.Year, now.Month, now.Day, now.Hour, 15, 10).AddHours(1);
+            // An empty setting waits an hour.
+            DateTime expected = minute == "" ? now.AddHours(1) : new DateTime(now.Year, now.Month, now.Day, now.Hour, 15, 10).AddHours(1);
             Assert.InRange((now.AddMilliseconds(ms) - expected).TotalSeconds, -2, 2);
+        }
+
+        [Fact]
+        public void MainTimerGoesOnWhenAPassOrItsNextMinuteFails()
+        {
+            using (var b = new Behind(cm => cm.DB_CONNECTION_STRING = "Host=127.0.0.1;Port=1;Username=x;Password=x;Database=x"))
+            using (var timer = new System.Timers.Timer(TimeSpan.FromHours(2).TotalMilliseconds))
+            {
+                var service = new SyncAzureCloudService();
+                foreach (var field in new (string, object)[] { ("cm", b.cm), ("dbm", b.dbm), ("sAc", b.sAc), ("timerMain", timer) })
+                {
+                    typeof(SyncAzureCloudService).GetField(field.Item1, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, field.Item2);
+                }
+                MethodInfo elapsed = typeof(SyncAzureCloudService).GetMethod("TimerDatabaseElapsed", BindingFlags.NonPublic | BindingFlags.Instance);
+
+                // The repository is down; then the reloaded minute is no minute.
+                foreach (string minute in new[] { "15", "75" })
+                {
+                    b.cm.DELTA_TIMER_IN_MIN = minute;
+                    elapsed.Invoke(service, new object[] { null, null });
+                    Assert.True(timer.Enabled);
+                }
+            }
         }
 
         [Fact]
