@@ -132,9 +132,9 @@ namespace SyncAzureCloud.Core
                 cm.logger.log("DEBUG", "Consultando página de recursos: " + currentUrl);
                 string response = GetResponse(currentUrl, bearerToken, subscriptionId);
 
-                // A null from GetResponse (not found, error status, empty body or bad request)
-                // ends paging, and the pages gathered so far are still returned. A failure on page
-                // 3, for example, yields pages 1 and 2 without any error.
+                // A null from GetResponse (not found or empty body) ends paging, and the pages
+                // gathered so far are returned. An error status or a failed request throws out of
+                // here instead, so a failure on page 3 does not yield pages 1 and 2 as if complete.
                 if (string.IsNullOrEmpty(response) || response == "{}")
                 {
                     cm.logger.log("DEBUG", "Fin de la recolección o respuesta vacía.");
@@ -204,10 +204,11 @@ namespace SyncAzureCloud.Core
                 {
                     return response.Content;
                 }
-                else if (response.IsSuccessStatusCode)
+                else if (!response.IsSuccessStatusCode)
                 {
-                    cm.logger.log("ERROR", "GetResponse: response error code: " + code);
-                    return null;
+                    // An error status, such as throttling, forbidden or a server error, fails the
+                    // request through the catch below.
+                    throw new HttpRequestException("GetResponse: response error code: " + code);
                 }
                 else
                 {
@@ -220,14 +221,14 @@ namespace SyncAzureCloud.Core
             }
             catch (HttpRequestException badReq)
             {
-                cm.logger.log("DEBUG", "GetResponse: Bad request for subscriptionID: " + subscriptionId + " does not exist - " + badReq);
-                cm.logger.log("DEBUG", "GetResponse - Request for subscriptionID (" + subscriptionId + ") with requestvalue:" + requestvalue);
-                return null;
+                cm.logger.log("ERROR", "GetResponse: request failed for subscriptionID: " + subscriptionId + " - " + badReq);
+                cm.logger.log("ERROR", "GetResponse - Request for subscriptionID (" + subscriptionId + ") with requestvalue:" + requestvalue);
+                throw;
             }
             catch (Exception e)
             {
                 cm.logger.log("ERROR", "GetResponse General Error : " + e.Message + " | " + e.StackTrace + " [ " + e.GetType().ToString() + "]");
-                // Other failures are rethrown after logging, so they escape
+                // Other failures are rethrown after logging too, so they escape
                 // GetAllPaginatedElements and abort the whole collection. "throw e" resets the
                 // stack trace; it is recorded in the log line above.
                 throw e;

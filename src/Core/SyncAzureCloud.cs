@@ -130,9 +130,10 @@ namespace SyncAzureCloud.Core
         private Dictionary<string, List<string>> GetMainConfigAttributes(IDbConnection connection, DatabaseManager dbm, string query)
         {
             cm.logger.log("DEBUG", "start GetMainConfigAttributes");
+            IDataReader result = null;
             try
             {
-                IDataReader result = dbm.ExecuteQuery(connection, query);
+                result = dbm.ExecuteQuery(connection, query);
                 List<String> eaGuid = new List<String>();
                 List<String> syncEvery = new List<String>();
                 List<String> syncUnits = new List<String>();
@@ -151,11 +152,12 @@ namespace SyncAzureCloud.Core
                         bool readDataNull = false;
                         //Validate all values to get null attributes don't enter
                         //all attributes are need except for the last attribute last reaad at, that it can be null
-                        if (!Regex.IsMatch(result.GetString(3), "^(2[0-3]|[01]?[0-9]):([0-5]?[0-9])$"))
+                        //A null 'Read data only after' is left to the null check below; a bad one skips this element only
+                        if (!result.IsDBNull(3) && !Regex.IsMatch(result.GetString(3), "^(2[0-3]|[01]?[0-9]):([0-5]?[0-9])$"))
                         {
                             isInvalid = true;
                             cm.logger.log("ERROR", " 'Read data only': " + result.GetString(3) + "is not valid format");
-                            break;
+                            continue;
                         }
                         for (int i = 0; i < result.FieldCount; i++)
                         {
@@ -229,6 +231,7 @@ namespace SyncAzureCloud.Core
             catch (Exception e)
             {
                 cm.logger.log("ERROR", "ExecuteInstancesToSync: Exception: " + e.StackTrace);
+                result?.Close();
                 return null;
             }
         }
@@ -247,10 +250,11 @@ namespace SyncAzureCloud.Core
             cm.logger.log("DEBUG", "start GetTimeValuesValidator");
             //The basedataDatetime is the integer part of the read data only field
             DateTime dataAfterNow = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day);
-            // Only the first two and the characters at positions 3 and 4 are read, so "06:30"
-            // gives today at 06:30. Only the Hour of this value is compared later.
-            dataAfterNow = dataAfterNow.AddHours(double.Parse(dataAfter[cont].Substring(0, 2)));
-            dataAfterNow = dataAfterNow.AddMinutes(double.Parse(dataAfter[cont].Substring(3, 2)));
+            // The hour and minute either side of ':' are read, so "06:30" and "6:30" give today at
+            // 06:30. Only the Hour of this value is compared later.
+            string[] hourMinute = dataAfter[cont].Split(':');
+            dataAfterNow = dataAfterNow.AddHours(double.Parse(hourMinute[0]));
+            dataAfterNow = dataAfterNow.AddMinutes(double.Parse(hourMinute[1]));
             //we create the dictionary 
             DateTime timeNow = DateTime.Now;
             // Truncated to the hour, e.g. 14:47 becomes 14:00. This is the value later written as
@@ -384,14 +388,21 @@ namespace SyncAzureCloud.Core
                             if (bearerToken != null)
                             {
                                 // SyncInstance rethrows on failure, so an exception here skips
-                                // SetExecutionTime and ends the loop for the remaining elements of
-                                // this type through the outer catch.
-                                SyncInstance(eaGuid[i], dbm, bearerToken, tipo, idname);
-                                // The execution time is stored whatever SyncInstance returns.
-                                // Because the stored value is truncated to the hour, the next due
-                                // time lines up with hour boundaries.
-                                SetExecutionTime(eaGuid[i], currentTimestamp, dbm);
-                                cm.logger.log("INFO", "ExecuteInstancesToSync. Azure " + tipo + " Resource element with name: " + nameObj[i] + " and guid: " + eaGuid[i] + "was synced");
+                                // SetExecutionTime for this element only; it is logged and the
+                                // remaining elements of this type still run.
+                                try
+                                {
+                                    SyncInstance(eaGuid[i], dbm, bearerToken, tipo, idname);
+                                    // The execution time is stored whatever SyncInstance returns.
+                                    // Because the stored value is truncated to the hour, the next due
+                                    // time lines up with hour boundaries.
+                                    SetExecutionTime(eaGuid[i], currentTimestamp, dbm);
+                                    cm.logger.log("INFO", "ExecuteInstancesToSync. Azure " + tipo + " Resource element with name: " + nameObj[i] + " and guid: " + eaGuid[i] + "was synced");
+                                }
+                                catch (Exception e)
+                                {
+                                    cm.logger.log("ERROR", "ExecuteInstancesToSync. Azure " + tipo + " Resource element with name: " + nameObj[i] + " and guid: " + eaGuid[i] + " was not synced: " + e);
+                                }
                             }
                             else
                             {
@@ -481,13 +492,12 @@ namespace SyncAzureCloud.Core
                         {
                             listToEvalate.Add(tagValue[8]);
                         }
-                        // The main package check runs inside the tag loop for each tag rule.
-                        if (mainAttributes["main_package"] == null)
-                        {
-                            validateSuccessfully = false;
-                            cm.logger.log("ERROR", "SyncInstance: \"Main package\" is empty, please select a package for Azure element with guid: " + mainAttributes["ea_guid"] + " and stereotype " + mainAttributes["stereotype"]);
-                            break;
-                        }
+                    }
+                    // The main package check runs once, with or without tag rules.
+                    if (string.IsNullOrEmpty(mainAttributes["main_package"]))
+                    {
+                        validateSuccessfully = false;
+                        cm.logger.log("ERROR", "SyncInstance: \"Main package\" is empty, please select a package for Azure element with guid: " + mainAttributes["ea_guid"] + " and stereotype " + mainAttributes["stereotype"]);
                     }
 
                     if (validateSuccessfully)
@@ -515,9 +525,8 @@ namespace SyncAzureCloud.Core
             catch (Exception ex)
             {
                 cm.logger.log("ERROR", "SyncInstance-Exception: " + ex);
-                // The caller receives an exception without details; the message and stack are only
-                // in the log line above.
-                throw new Exception();
+                // The caller receives the original exception.
+                throw;
             }
             finally
             {
@@ -850,7 +859,7 @@ namespace SyncAzureCloud.Core
             cm.logger.log("DEBUG", "start GetAzureSimpleResponse");
             try
             {  
-                if (attributesList["azure_simple_resource"] != null || attributesList["azure_simple_resource"] != "" || attributesList["id_name"] != null || attributesList["id_name"] != "")
+                if (!string.IsNullOrEmpty(attributesList["azure_simple_resource"]) && !string.IsNullOrEmpty(attributesList["id_name"]))
                 {
                     string resourceType = attributesList["azure_simple_resource"];
                     string user = attributesList["id_name"];
@@ -1210,9 +1219,9 @@ namespace SyncAzureCloud.Core
                         {
                             if (localTagVal != null)
                             {
-                                // Unix timestamps also go through DateTime.Parse here, so a plain
-                                // number does not parse and only the error is logged.
-                                DateTime tagDate = System.DateTime.Parse(localTagVal);
+                                // A Unix timestamp is a number of seconds since 1970-01-01 UTC, given
+                                // in local time like the dates DateTime.Parse reads.
+                                DateTime tagDate = tagType == "Unix timestamp" ? DateTimeOffset.FromUnixTimeSeconds(long.Parse(localTagVal)).LocalDateTime : System.DateTime.Parse(localTagVal);
                                 if (tagStoreNotesIn == "True")
                                 {
                                     tag.Notes = tagPrefix + tagDate.ToString(tagSpecDateFormat) + tagSuffix;
@@ -1378,7 +1387,7 @@ namespace SyncAzureCloud.Core
             tempUrl = hierarc.Item2;
 
             //When sync with an specific rhythm is required Add the tag sync timestamp
-            if (tipoSincT != "")
+            if (!string.IsNullOrEmpty(tipoSincT))
             {
                 TagValue tagSincCurrentStamp = new TagValue
                 {
@@ -1394,9 +1403,8 @@ namespace SyncAzureCloud.Core
             //Concateno los paquetes padres en ordene de l a n
             if (tempUrl.Count > 0)
             {
-                // Keys are compared as strings, so levels "1", "2", "3" come out in order, but
-                // "10" sorts before "2".
-                foreach (KeyValuePair<string, string> pair in tempUrl.OrderBy((x) => x.Key))
+                // Keys are compared as numbers, so level "2" comes before "10".
+                foreach (KeyValuePair<string, string> pair in tempUrl.OrderBy((x) => int.Parse(x.Key)))
                 {
                     TagPackURLValue.Add(pair.Value);
                 }

@@ -19,10 +19,13 @@ namespace AzureStub
         private readonly JArray credentials;
         private readonly List<JObject> objects;
         private readonly int pageSize;
+        private readonly int requestLimit;
+        private int reads;
 
         /// <summary>
         /// Serves dataFile at prefix, e.g. "http://127.0.0.1:5080/". The file holds
-        /// {"pageSize": n, "credentials": [{tenant, clientId, clientSecret}], "objects": [{"id": ...}]}.
+        /// {"pageSize": n, "credentials": [{tenant, clientId, clientSecret}], "objects": [{"id": ...}]}, and
+        /// may hold "requestLimit": n, the reads it answers before it throttles every later one (429).
         /// </summary>
         public AzureStandIn(string prefix, string dataFile)
         {
@@ -30,6 +33,7 @@ namespace AzureStub
             credentials = (JArray)data["credentials"];
             objects = data["objects"].Children<JObject>().ToList();
             pageSize = (int?)data["pageSize"] ?? 100;
+            requestLimit = (int?)data["requestLimit"] ?? 0;
             listener.Prefixes.Add(prefix);
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
@@ -98,6 +102,11 @@ namespace AzureStub
             if (request.HttpMethod != "GET" || !authorization.StartsWith("Bearer ") || !issuedTokens.Contains(authorization.Substring(7)))
             {
                 return 401;
+            }
+            if (requestLimit > 0 && ++reads > requestLimit)
+            {
+                body = Error("TooManyRequests");
+                return 429;
             }
             string apiVersion = request.QueryString["api-version"];
             if (string.IsNullOrEmpty(apiVersion))

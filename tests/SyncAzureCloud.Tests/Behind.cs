@@ -101,14 +101,14 @@ namespace SyncAzureCloud.Tests
 
         /// <summary>
         /// The Azure stand-in at internal.config's address, on the shipped data, or on objects
-        /// with the shipped identity.
+        /// with the shipped identity (and a limit of reads, where one is given).
         /// </summary>
-        public static AzureStandIn Azure(JArray objects = null, int pageSize = 100)
+        public static AzureStandIn Azure(JArray objects = null, int pageSize = 100, int requestLimit = 0)
         {
             string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "azure-data.json");
             if (objects != null)
             {
-                var data = new JObject { ["pageSize"] = pageSize, ["credentials"] = JObject.Parse(File.ReadAllText(file))["credentials"], ["objects"] = objects };
+                var data = new JObject { ["pageSize"] = pageSize, ["requestLimit"] = requestLimit, ["credentials"] = JObject.Parse(File.ReadAllText(file))["credentials"], ["objects"] = objects };
                 file = Path.GetTempFileName();
                 File.WriteAllText(file, data.ToString());
             }
@@ -220,7 +220,7 @@ namespace SyncAzureCloud.Tests
             return id;
         }
 
-        private void Run(string sql, params object[] pairs)
+        public void Run(string sql, params object[] pairs)
         {
             var parameters = new Dictionary<string, object>();
             for (int i = 0; i < pairs.Length; i += 2)

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using SyncAzureCloud.Core;
+using SyncAzureCloud.Model;
 using Xunit;
 
 namespace SyncAzureCloud.Tests
@@ -45,7 +48,7 @@ namespace SyncAzureCloud.Tests
         public void AttributeAndTagRulesShapeTheElement()
         {
             var resource = JObject.Parse(@"{id:'/subscriptions/s1/resourceGroups/rg-tags/providers/Microsoft.Web/sites/app-tags', name:'app-tags', location:'northeurope',
-                properties:{resourceGroup:'rg-tags', price:'12.5', cost:'$120', created:'2024-03-05 10:15:00', state:'Running', hostNames:[{name:'a.example.net'},{name:'b.example.net'}]}}");
+                properties:{resourceGroup:'rg-tags', price:'12.5', cost:'$120', created:'2024-03-05 10:15:00', epoch:1709633700, state:'Running', hostNames:[{name:'a.example.net'},{name:'b.example.net'}]}}");
             using (Behind.Azure(new JArray(JObject.Parse("{id:'/subscriptions/s1', subscriptionId:'s1'}"), resource)))
             using (var b = new Behind(cm => cm.OPERATION_MODE = "QUEUE"))
             {
@@ -57,6 +60,7 @@ namespace SyncAzureCloud.Tests
                 repo.Tag(e, "price", "properties.price", decimalSeparator: ".", outDecimalSeparator: ",");
                 repo.Tag(e, "created", "properties.created", dateFormat: "yyyy-MM-dd HH:mm:ss", outDateFormat: "dd/MM/yyyy");
                 repo.Tag(e, "day", "properties.created", type: "Date", outDateFormat: "yyyyMMdd", prefix: "d");
+                repo.Tag(e, "epoch", "properties.epoch", type: "Unix timestamp", outDateFormat: "yyyyMMdd");
                 repo.Tag(e, "state", "properties.state", notes: true);
                 repo.Tag(e, "hosts", "properties.hostNames[n].name", listSeparator: "|");
                 repo.Tag(e, "cost", "properties.cost", currency: "$");
@@ -73,10 +77,11 @@ namespace SyncAzureCloud.Tests
                 Assert.Equal("12,5", tags["price"]);
                 Assert.Equal("05/03/2024", tags["created"]);
                 Assert.Equal("d20240305", tags["day"]);
+                Assert.Equal("20240305", tags["epoch"]);
                 Assert.Equal("notes:Running", tags["state"]);
                 Assert.Equal("a.example.net|b.example.net", tags["hosts"]);
                 Assert.Equal("120", tags["cost"]);
-                Assert.Equal(new[] { "cost", "created", "day", "hosts", "price", "state" }, element["TagValuesKey"].ToObject<string[]>().OrderBy(t => t));
+                Assert.Equal(new[] { "cost", "created", "day", "epoch", "hosts", "price", "state" }, element["TagValuesKey"].ToObject<string[]>().OrderBy(t => t));
             }
         }
 
@@ -100,6 +105,65 @@ namespace SyncAzureCloud.Tests
                 Assert.Equal(2001, first.Length);
                 Assert.Equal("site2000;Class;Azure::Site", first[2000]);
                 Assert.Equal(new[] { "Name;Type;Stereotype", "site2001;Class;Azure::Site", "site2002;Class;Azure::Site" }, Lines(b.Csv("Site2.csv")));
+            }
+        }
+
+        [Fact]
+        public void CsvHeaderAndRowsKeepTheirColumnsWithAnySeparator()
+        {
+            string file = Path.GetTempFileName();
+            var csvm = new CSVManager(new ConfigManager());
+            var element = new Element { Name = "n", Type = "Class", Stereotype = "S", TagValuesKey = new List<string> { "a", "missing", "b" },
+                TagValues = new List<TagValue> { new TagValue { Tag = "a", Value = "1" }, new TagValue { Tag = "b", Value = "2" } } };
+
+            csvm.WriteCSVTitles(element, file, ",");
+            csvm.WriteInFlatFile(element, file, ",");
+
+            Assert.Equal(new[] { "Name,Type,Stereotype,a,missing,b", "n,Class,S,1,,2" }, Lines(File.ReadAllText(file)));
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void AThrottledPageFailsTheReadRatherThanWritingPartOfIt()
+        {
+            var objects = new JArray(JObject.Parse("{id:'/subscriptions/s1', subscriptionId:'s1'}"));
+            for (int i = 1; i <= 3; i++)
+            {
+                objects.Add(new JObject { ["id"] = "/subscriptions/s1/resourceGroups/g/providers/Microsoft.Web/sites/site" + i, ["name"] = "site" + i });
+            }
+            // The subscriptions and the first page of sites are read; the second page is refused.
+            using (Behind.Azure(objects, pageSize: 2, requestLimit: 2))
+            using (var b = new Behind())
+            {
+                var repo = new Repository(b);
+                repo.Attribute(repo.Element(Guid1, "Site", resourceType: "Microsoft.Web/sites"), "name", "Name", key: true);
+
+                string logged = Behind.Logged(() => b.sAc.GetElementsToSync(b.dbm));
+
+                Assert.Null(b.Csv("Site1.csv"));
+                Assert.Contains("[ERROR]: GetResponse", logged);
+            }
+        }
+
+        [Fact]
+        public void ABadElementLeavesTheOthersOfItsTypeToSync()
+        {
+            using (Behind.Azure())
+            using (var b = new Behind())
+            {
+                // Elements are read in order of identity: those of "azure-a" come first.
+                b.cm.CONNECTIONS.Connections.Add(JObject.Parse("{NAME:'azure-a',TENANT_ID:'tenant-local',CLIENT_ID:'client-local',CLIENT_SECRET:'secret-local'}"));
+                var repo = new Repository(b);
+                repo.Element("{0A000000-0000-4000-8000-000000000006}", "BadAfter", identity: "azure-a", after: "noon", resourceType: "Microsoft.Web/sites");
+                int noType = repo.Element("{0A000000-0000-4000-8000-000000000007}", "NoType", identity: "azure-a", resourceType: "Microsoft.Web/sites");
+                repo.Run("DELETE FROM t_objectproperties WHERE Object_ID = @id AND Property = 'Object Type'", "@id", noType);
+                repo.Attribute(repo.Element(Guid1, "ShortHour", after: DateTime.Now.ToString("H:0"), resourceType: "Microsoft.Web/sites"), "name", "Name", key: true);
+
+                b.sAc.GetElementsToSync(b.dbm);
+
+                Assert.Equal(4, Lines(b.Csv("ShortHour1.csv")).Length);
+                Assert.Equal(ThisHour, repo.Read(Guid1, "Last read at"));
+                Assert.Equal("", repo.Read("{0A000000-0000-4000-8000-000000000007}", "Last read at"));
             }
         }
 
