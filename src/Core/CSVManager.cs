@@ -87,8 +87,6 @@ namespace SyncAzureCloud.Core
             cm.logger.log("DEBUG", "start MakeCSVLine");
             String lineToStore = element.Name + separator + element.Type + separator + element.Stereotype + separator;
 
-            int TagCount = element.TagValuesKey.Count;
-            int CountTags = 0;
             foreach (string hashTag in element.TagValuesKey)
             {
                 string cell = "";
@@ -101,12 +99,11 @@ namespace SyncAzureCloud.Core
                     }
                 }
                 lineToStore += cell + separator;
-                CountTags++;
             }
 
             // Drops the trailing one-character separator, so the row has as many cells as the
             // header.
-            lineToStore = (TagCount==CountTags) ? lineToStore.Substring(0, lineToStore.Length - 1) : lineToStore;
+            lineToStore = lineToStore.Substring(0, lineToStore.Length - 1);
             return lineToStore;
         }
 
@@ -123,15 +120,12 @@ namespace SyncAzureCloud.Core
 
 
                 //tags: one cell per key, as in MakeCSVLine, whether or not a TagValue matches it
-				int TagCount = element.TagValuesKey.Count;
-				int CountTags = 0;
                 foreach (String hashTag in element.TagValuesKey)
 				{
                     elementLine += ValidateCSVValue(hashTag, separator) + separator;
-					CountTags++;
 				}
 				
-				elementLine = (TagCount==CountTags) ? elementLine.Substring(0, elementLine.Length - 1) : elementLine;
+				elementLine = elementLine.Substring(0, elementLine.Length - 1);
 				
                 return WriteLineCSV(filePath, elementLine);
 
