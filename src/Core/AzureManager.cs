@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using static SyncAzureCloud.Core.AzureManager;
 
 namespace SyncAzureCloud.Core
 {
@@ -47,9 +46,9 @@ namespace SyncAzureCloud.Core
         /// </summary>
         /// <param name="idName">Identificador de la conexión (ej. "azure-proc")</param>
         /// <returns>Un diccionario con los valores tenant, clientID y clientSec.</returns>
-        private Dictionary<string, string> GetAuthDate(string idName)
+        private Dictionary<string, string> GetAuthData(string idName)
         {
-            cm.logger.log("DEBUG", "start Azm-GetAuthDate");
+            cm.logger.log("DEBUG", "start Azm-GetAuthData");
             Dictionary<string, string> authData = new Dictionary<string, string>();
             foreach (var conn in cm.CONNECTIONS.Connections)
             {
@@ -77,7 +76,7 @@ namespace SyncAzureCloud.Core
                 RestClient client = InitConfigRequest(cm.CLIENT_TOKEN);
 
                 // Obtenemos los datos de autenticación específicos para este idName
-                Dictionary<string, string> authData = GetAuthDate(idName);
+                Dictionary<string, string> authData = GetAuthData(idName);
 
                 // The path is relative to cm.CLIENT_TOKEN and builds "{tenant}/oauth2/token". The
                 // client-credentials grant below is sent form-encoded.
@@ -269,9 +268,9 @@ namespace SyncAzureCloud.Core
         }
 
 
-        public List<string> GetReosurcesList(string bearerToken, string subscriptionId, string resourceType, string path)
+        public List<string> GetResourcesList(string bearerToken, string subscriptionId, string resourceType, string path)
         {
-            cm.logger.log("DEBUG", "start Azm-GetReosurcesList");
+            cm.logger.log("DEBUG", "start Azm-GetResourcesList");
             try
             {
                 // Stays null when resourceType or path is null, so callers can get null as well as
@@ -310,7 +309,7 @@ namespace SyncAzureCloud.Core
             }
             catch (Exception e)
             {
-                cm.logger.log("ERROR", "GetReosurcesList: " + e.Message + " | " + e.StackTrace + " [ " + e.GetType().ToString() + "]");
+                cm.logger.log("ERROR", "GetResourcesList: " + e.Message + " | " + e.StackTrace + " [ " + e.GetType().ToString() + "]");
                 throw e;
             }
         }

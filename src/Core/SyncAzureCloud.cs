@@ -1630,8 +1630,8 @@ namespace SyncAzureCloud.Core
                     string nestedResource = mainAttributes["azure_nested_list"];
                                        
                     // Resource groups and nested resources are listed again for each subscription.
-                    List<string> resourceGroup = azm.GetReosurcesList(bearerToken, subsID, "Microsoft.Resources/resourceGroups", "name");
-                    List<string> nestedResourceList = azm.GetReosurcesList(bearerToken, subsID, nestedResource, mainAttributes["azure_nested_JSONPath"]);
+                    List<string> resourceGroup = azm.GetResourcesList(bearerToken, subsID, "Microsoft.Resources/resourceGroups", "name");
+                    List<string> nestedResourceList = azm.GetResourcesList(bearerToken, subsID, nestedResource, mainAttributes["azure_nested_JSONPath"]);
 
                     if (resourceGroup != null)
                     {
