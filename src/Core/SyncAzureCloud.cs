@@ -184,7 +184,7 @@ namespace SyncAzureCloud.Core
                             // Values are fetched by alias rather than by position, so these names
                             // must match the aliases in the SELECT.
                             string ea_guid = result.GetValue(result.GetOrdinal("ea_guid")).ToString();
-                            string sset = result.GetValue(result.GetOrdinal("every")).ToString();
+                            string every = result.GetValue(result.GetOrdinal("every")).ToString();
                             string units = result.GetValue(result.GetOrdinal("units")).ToString();
                             string last = result.GetValue(result.GetOrdinal("last")).ToString();
                             string after = result.GetValue(result.GetOrdinal("after")).ToString();
@@ -192,7 +192,7 @@ namespace SyncAzureCloud.Core
                             string nameobj = result.GetValue(result.GetOrdinal("nameObj")).ToString();
 
                             eaGuid.Add(ea_guid);
-                            syncEvery.Add(sset);
+                            syncEvery.Add(every);
                             syncUnits.Add(units);
                             dataAfter.Add(after);
                             idnameList.Add(idname);
@@ -450,7 +450,7 @@ namespace SyncAzureCloud.Core
                 string[][] attributeParams = GetAttributesRules(connection, guid, dbm);
                 string[][] tagValueParams = GetTagValuesRules(connection, guid, dbm);
                 bool validateSuccessfully = true;
-                List<string> listToEvalate = new List<string>();
+                List<string> usedFolderLevels = new List<string>();
                 // The database is closed before the Azure calls start, so the connection is not
                 // held during long API traffic. The finally block calls CloseConnection again.
                 dbm.CloseConnection(connection);
@@ -466,7 +466,7 @@ namespace SyncAzureCloud.Core
                         // because GetAttributesRules turns empty values into "0". Levels become
                         // keys in tempUrl, whose Add throws on a duplicate, so a level may appear
                         // only once across attributes and tags together.
-                        if (listToEvalate.Contains(attribute[4]))
+                        if (usedFolderLevels.Contains(attribute[4]))
                         {
                             validateSuccessfully = false;
                             cm.logger.log("ERROR", "SyncInstance: hierarchical folder at level can't have repeated values: " + attribute[4] + " in Azure element with guid: " + mainAttributes["ea_guid"] + " and stereotype " + mainAttributes["stereotype"]);
@@ -474,7 +474,7 @@ namespace SyncAzureCloud.Core
                         }
                         if (attribute[4] != "0" && attribute[4] != null && attribute[4] != "")
                         {
-                            listToEvalate.Add(attribute[4]);
+                            usedFolderLevels.Add(attribute[4]);
                         }
                     }
 
@@ -482,7 +482,7 @@ namespace SyncAzureCloud.Core
                     {
                         // Column 8 is the tag's folder level and shares the same set of used
                         // levels as the attributes above.
-                        if (listToEvalate.Contains(tagValue[8]))
+                        if (usedFolderLevels.Contains(tagValue[8]))
                         {
                             validateSuccessfully = false;
                             cm.logger.log("ERROR", "SyncInstance: \"hierarchical folder at level\" can't have repeated values: " + tagValue[8] + " in Azure element with guid: " + mainAttributes["ea_guid"] + " and stereotype " + mainAttributes["stereotype"]);
@@ -490,7 +490,7 @@ namespace SyncAzureCloud.Core
                         }
                         if (tagValue[8] != "0" && tagValue[8] != null && tagValue[8] != "")
                         {
-                            listToEvalate.Add(tagValue[8]);
+                            usedFolderLevels.Add(tagValue[8]);
                         }
                     }
                     // The main package check runs once, with or without tag rules.
@@ -964,8 +964,8 @@ namespace SyncAzureCloud.Core
         {
             for (int x3 = 0; x3 < attributeParams.Length; x3++)
             {
-                string aUrl = attributeParams[x3][3];
-                string aVals = attributeParams[x3][4];
+                string aJsonPath = attributeParams[x3][3];
+                string aFolderLevel = attributeParams[x3][4];
                 string aPrefix = attributeParams[x3][5];
                 string aSuffix = attributeParams[x3][6];
                 string aElementAttribute = attributeParams[x3][7];
@@ -975,18 +975,18 @@ namespace SyncAzureCloud.Core
                 string aListSeparator = attributeParams[x3][11];
 
                 string localVal = null;
-                if (aUrl != null)
+                if (aJsonPath != null)
                 {
                     try
                     {
                         //gets the complete json response or in case there is nested objecs to parse call the Recursive function ListNestedAzureValues
-                        if (aUrl.Contains("[n]"))
+                        if (aJsonPath.Contains("[n]"))
                         {
-                            localVal = ListNestedAzureValues(resource, aUrl, aListSeparator);
+                            localVal = ListNestedAzureValues(resource, aJsonPath, aListSeparator);
                         }
                         else
                         {
-                            localVal = SelectJsonNodeValue(resource, aUrl);
+                            localVal = SelectJsonNodeValue(resource, aJsonPath);
                         }
                     }
                     catch (Newtonsoft.Json.JsonException e)
@@ -1067,9 +1067,9 @@ namespace SyncAzureCloud.Core
                         elemento.AttributesToSync.Add(aElementAttribute);
                     }
                     //When the $Hierarchical folder level is filled we need to add a new node in the Dictionary
-                    if (int.Parse(aVals) > 0)
+                    if (int.Parse(aFolderLevel) > 0)
                     {
-                        tempUrl.Add(aVals, localVal);
+                        tempUrl.Add(aFolderLevel, localVal);
                     }
                 }
                 else
@@ -1098,32 +1098,32 @@ namespace SyncAzureCloud.Core
                 string tagType = tagValueParams[x2][0];
                 string tagDateFormat = tagValueParams[x2][1];
                 string tagDecSep = tagValueParams[x2][2];
-                string tagUrl = tagValueParams[x2][3];
+                string tagJsonPath = tagValueParams[x2][3];
                 string tagPrefix = tagValueParams[x2][4];
                 string tagSuffix = tagValueParams[x2][5];
                 string tagSpecDateFormat = tagValueParams[x2][6];
-                string tagSpecDecT = tagValueParams[x2][7];
+                string tagSpecDecSep = tagValueParams[x2][7];
                 string tagDefineFolder = tagValueParams[x2][8];
                 string tagIsPrimaryKey = tagValueParams[x2][9];
                 string tagStoreNotesIn = tagValueParams[x2][10];
                 string tagName = tagValueParams[x2][11];
                 string tagNameCol = tagValueParams[x2][12];
                 string tagCurrencySym = tagValueParams[x2][13];
-                string tagCurrencSep = tagValueParams[x2][14];
+                string tagListSeparator = tagValueParams[x2][14];
 
                 string localTagVal = null;
-                if (tagUrl != null)
+                if (tagJsonPath != null)
                 {
                     try
                     {
                         //gets the complete json response or in case there is nested objecs to parse call the Recursive function ListNestedAzureValues
-                        if (tagUrl.Contains("[n]"))
+                        if (tagJsonPath.Contains("[n]"))
                         {
-                            localTagVal = ListNestedAzureValues(resource, tagUrl, tagCurrencSep);
+                            localTagVal = ListNestedAzureValues(resource, tagJsonPath, tagListSeparator);
                         }
                         else
                         {
-                            localTagVal = SelectJsonNodeValue(resource, tagUrl);
+                            localTagVal = SelectJsonNodeValue(resource, tagJsonPath);
                         }
                     }
                     catch (Newtonsoft.Json.JsonException e)
@@ -1163,11 +1163,11 @@ namespace SyncAzureCloud.Core
                         {
                             if (tagStoreNotesIn == "True")
                             {
-                                tag.Notes = tagPrefix + localTagVal.Replace(tagDecSep, tagSpecDecT) + tagSuffix;
+                                tag.Notes = tagPrefix + localTagVal.Replace(tagDecSep, tagSpecDecSep) + tagSuffix;
                             }
                             else
                             {
-                                tag.Value = tagPrefix + localTagVal.Replace(tagDecSep, tagSpecDecT) + tagSuffix;
+                                tag.Value = tagPrefix + localTagVal.Replace(tagDecSep, tagSpecDecSep) + tagSuffix;
                             }
 
                             if (tagIsPrimaryKey == "True")
@@ -1191,14 +1191,14 @@ namespace SyncAzureCloud.Core
                             {
                                 // DateTime.Parse uses the current culture, so day/month order in
                                 // the source text follows the culture of the host.
-                                DateTime x3 = System.DateTime.Parse(localTagVal);
+                                DateTime tagDate = System.DateTime.Parse(localTagVal);
                                 if (tagStoreNotesIn == "True")
                                 {
-                                    tag.Notes = tagPrefix + x3.ToString(tagSpecDateFormat) + tagSuffix;
+                                    tag.Notes = tagPrefix + tagDate.ToString(tagSpecDateFormat) + tagSuffix;
                                 }
                                 else
                                 {
-                                    tag.Value = tagPrefix + x3.ToString(tagSpecDateFormat) + tagSuffix;
+                                    tag.Value = tagPrefix + tagDate.ToString(tagSpecDateFormat) + tagSuffix;
                                 }
                                 if (tagIsPrimaryKey == "True")
                                 {
@@ -1295,41 +1295,41 @@ namespace SyncAzureCloud.Core
             // Example: "props.items[n].name" over three items gives "a;b;c" with separator ";". A
             // "[m]" in the path is expanded the same way inside each outer item.
             int posN = path.IndexOf("[n]");
-            int countPront = EvaluateProperty(resource, path.Substring(0, posN));
-            string valCanTotal = "";
-            for (int x = 0; x < countPront; x++)
+            int countItems = EvaluateProperty(resource, path.Substring(0, posN));
+            string concatenatedValues = "";
+            for (int x = 0; x < countItems; x++)
             {
                 string subpath = path.Replace("[n]", "[" + x.ToString() + "]");
                 if (subpath.Contains("[m]"))
                 {
                     int posM = subpath.IndexOf("[m]");
-                    int countPronNested = EvaluateProperty(resource, subpath.Substring(0, posM));
-                    for (int n = 0; n < countPronNested; n++)
+                    int countNestedItems = EvaluateProperty(resource, subpath.Substring(0, posM));
+                    for (int n = 0; n < countNestedItems; n++)
                     {
                         string subpathNested = subpath.Replace("[m]", "[" + n.ToString() + "]");
 
-                        if (!valCanTotal.Equals(""))
+                        if (!concatenatedValues.Equals(""))
                         {
-                            valCanTotal += listSeparator;
+                            concatenatedValues += listSeparator;
                         }
-                        valCanTotal += resource.SelectToken("$." + subpathNested);
+                        concatenatedValues += resource.SelectToken("$." + subpathNested);
                     }
                 }
                 else
                 {
-                    if (!valCanTotal.Equals(""))
+                    if (!concatenatedValues.Equals(""))
                     {
-                        valCanTotal += listSeparator;
+                        concatenatedValues += listSeparator;
                     }
-                    valCanTotal += resource.SelectToken("$." + subpath);
+                    concatenatedValues += resource.SelectToken("$." + subpath);
                 }
             }
 
             // Null rather than "" when the outer list is empty or missing, so the caller logs the
             // value as not found.
-            if (countPront > 0)
+            if (countItems > 0)
             {
-                localVal = valCanTotal;
+                localVal = concatenatedValues;
             }
             return localVal;
         }
@@ -1381,10 +1381,10 @@ namespace SyncAzureCloud.Core
             elemento = attributesResult.Item1;
             tempUrl = attributesResult.Item2;
 
-            dynamic hierarc = CreateTags(tagValueParams, mainAttributes, resource, elemento, tags, tempUrl, counterElementsFindDB);
+            dynamic tagsResult = CreateTags(tagValueParams, mainAttributes, resource, elemento, tags, tempUrl, counterElementsFindDB);
             //sets the elemento
-            elemento = hierarc.Item1;
-            tempUrl = hierarc.Item2;
+            elemento = tagsResult.Item1;
+            tempUrl = tagsResult.Item2;
 
             //When sync with an specific rhythm is required Add the tag sync timestamp
             if (!string.IsNullOrEmpty(tipoSincT))
