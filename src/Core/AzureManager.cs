@@ -25,12 +25,11 @@ namespace SyncAzureCloud.Core
                 // ThrowOnAnyError makes Execute throw on transport or HTTP failures instead of
                 // only setting fields on the response, which is why the callers catch
                 // HttpRequestException. MaxTimeout is in milliseconds: 20000 gives 20 seconds.
-                var client = new RestClient(new RestClientOptions(clientType)
+                return new RestClient(new RestClientOptions(clientType)
                 {
                     ThrowOnAnyError = true,
                     MaxTimeout = 20000
                 });
-                return client;
             }
             catch (Exception e)
             {
@@ -512,9 +511,7 @@ namespace SyncAzureCloud.Core
                     requestValue = "subscriptions/" + subscriptionId + "/providers/" + resourceType + "?api-version=" + apiVersion;
                 }
 
-                var response = GetAllPaginatedElements(requestValue, bearerToken, subscriptionId);
-
-                return response;
+                return GetAllPaginatedElements(requestValue, bearerToken, subscriptionId);
             }
             catch (Exception e)
             {
@@ -580,8 +577,7 @@ namespace SyncAzureCloud.Core
 
                 // If request_structure matches none of the cases above, requestValue stays "". The
                 // paging loop then makes no request and returns {"value": []}.
-                var response = GetAllPaginatedElements(requestValue, bearerToken, subscriptionId);
-                return response;
+                return GetAllPaginatedElements(requestValue, bearerToken, subscriptionId);
             }
             catch (Exception e)
             {

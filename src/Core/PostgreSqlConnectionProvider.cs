@@ -33,7 +33,7 @@ namespace SyncAzureCloud.Core
             }
             catch (Exception e)
             {
-                logger.log("ERROR", "PostgreSqlConnectionProvider-Exception Can not open connection:" + e?.ToString(), 0);
+                logger.log("ERROR", "PostgreSqlConnectionProvider-Exception Can not open connection:" + e, 0);
                 throw new Exception("Error opening PostgreSQL connection", e);
             }
         }
@@ -52,7 +52,7 @@ namespace SyncAzureCloud.Core
             }
             catch (Exception e)
             {
-                logger.log("ERROR", "PostgreSqlConnectionProvider-Exception Can not close connection:" + e?.ToString(), 0);
+                logger.log("ERROR", "PostgreSqlConnectionProvider-Exception Can not close connection:" + e, 0);
                 throw new Exception("Error closing PostgreSQL connection", e);
             }
         }
@@ -78,7 +78,7 @@ namespace SyncAzureCloud.Core
             }
             catch (Exception e)
             {
-                logger.log("ERROR", "PostgreSqlConnectionProvider-Exception Can not execute the query :" + e?.ToString(), 0);
+                logger.log("ERROR", "PostgreSqlConnectionProvider-Exception Can not execute the query :" + e, 0);
                 // The query text is logged only on failure, after the exception, so the log shows
                 // both the cause and the statement.
                 LogTruncatedQuery(query);
@@ -98,7 +98,7 @@ namespace SyncAzureCloud.Core
                 }
                 catch (Exception e)
                 {
-                    logger.log("ERROR", "PostgreSqlConnectionProvider-Exception Can not ExecuteNonQuery in the database :" + e?.ToString(), 0);
+                    logger.log("ERROR", "PostgreSqlConnectionProvider-Exception Can not ExecuteNonQuery in the database :" + e, 0);
                     LogTruncatedQuery(query);
                     throw new Exception("Error in PostgreSQL NonQuery", e);
                 }
@@ -134,7 +134,7 @@ namespace SyncAzureCloud.Core
             }
             catch (Exception e)
             {
-                logger.log("ERROR", "PostgreSqlConnectionProvider-Exception Can not ExecuteNonQueryWithParams :" + e?.ToString(), 0);
+                logger.log("ERROR", "PostgreSqlConnectionProvider-Exception Can not ExecuteNonQueryWithParams :" + e, 0);
                 LogTruncatedQuery(query);
                 throw new Exception("Error in PostgreSQL parameterized NonQuery", e);
             }
@@ -168,7 +168,7 @@ namespace SyncAzureCloud.Core
             catch (Exception e)
             {
                 cmd?.Dispose();
-                logger.log("ERROR", "PostgreSqlConnectionProvider-Exception Can not execute parameterized query: " + e?.ToString(), 0);
+                logger.log("ERROR", "PostgreSqlConnectionProvider-Exception Can not execute parameterized query: " + e, 0);
                 LogTruncatedQuery(query);
                 throw new Exception("Error in PostgreSQL parameterized Query", e);
             }

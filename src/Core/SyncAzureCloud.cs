@@ -155,7 +155,6 @@ namespace SyncAzureCloud.Core
                         //A null 'Read data only after' is left to the null check below; a bad one skips this element only
                         if (!result.IsDBNull(3) && !Regex.IsMatch(result.GetString(3), "^(2[0-3]|[01]?[0-9]):([0-5]?[0-9])$"))
                         {
-                            isInvalid = true;
                             cm.logger.log("ERROR", " 'Read data only': " + result.GetString(3) + "is not valid format");
                             continue;
                         }
@@ -263,7 +262,7 @@ namespace SyncAzureCloud.Core
             Dictionary<string, System.DateTime> listresponse = new Dictionary<string, System.DateTime>();
             // When "Last read at" is empty this stays DateTime.MinValue. The caller then relies on
             // the empty-string test rather than on this value.
-            DateTime tempTime = new DateTime(); ;
+            DateTime tempTime = new DateTime();
             //When the values in last read are not null the temp time  is the Basedatetime that represents last read at plus the temp time plus the sync every with th
             if (lastRead[cont] != "")
             {
@@ -274,23 +273,23 @@ namespace SyncAzureCloud.Core
                 {
                     // Example: last read 08:00 with every 6 Hours gives a due time of 14:00. With
                     // Days, every 2 adds 48 hours.
-                    tempTime = tempTime.AddHours(Convert.ToDouble((syncEvery[cont])));
+                    tempTime = tempTime.AddHours(Convert.ToDouble(syncEvery[cont]));
                 }
                 else if (syncUnits[cont] == "Days")
                 {
-                    tempTime = tempTime.AddDays(Convert.ToDouble((syncEvery[cont])));
+                    tempTime = tempTime.AddDays(Convert.ToDouble(syncEvery[cont]));
                 }
                 else if (syncUnits[cont] == "Weeks")
                 {
                     // A week is counted as exactly 7 days, so every 3 Weeks adds 21 days.
-                    tempTime = tempTime.AddDays(Convert.ToDouble((syncEvery[cont])) * 7);
+                    tempTime = tempTime.AddDays(Convert.ToDouble(syncEvery[cont]) * 7);
                 }
                 else if (syncUnits[cont] == "Months")
                 {
                     // AddMonths takes an int, so a fractional value is rounded by Convert.ToInt32.
                     // AddMonths clamps the day to the length of the target month. Units other than
                     // these four leave the due time equal to the last read time.
-                    tempTime = tempTime.AddMonths(Convert.ToInt32((syncEvery[cont])));
+                    tempTime = tempTime.AddMonths(Convert.ToInt32(syncEvery[cont]));
                 }
             }
             listresponse.Add("readDataOnly", dataAfterNow);
@@ -505,11 +504,11 @@ namespace SyncAzureCloud.Core
                         cm.logger.log("INFO", "SyncInstance: Creating elements for: " + mainAttributes["stereotype"] + ",with guid: " + mainAttributes["ea_guid"]);
                         if (tipo == "Simple")
                         {
-                            validateSuccessfully = (CreateSimpleElements(attributeParams, tagValueParams, subscriptionIdList, mainAttributes, bearerToken));
+                            validateSuccessfully = CreateSimpleElements(attributeParams, tagValueParams, subscriptionIdList, mainAttributes, bearerToken);
                         }
                         else if (tipo == "Grouped")
                         {
-                            validateSuccessfully = (CreateGroupedElements(attributeParams, tagValueParams, subscriptionIdList, mainAttributes, bearerToken));
+                            validateSuccessfully = CreateGroupedElements(attributeParams, tagValueParams, subscriptionIdList, mainAttributes, bearerToken);
                         }
                     }
                     else
@@ -519,8 +518,7 @@ namespace SyncAzureCloud.Core
                     return validateSuccessfully;
                 }
                 cm.logger.log("ERROR", "SyncInstance: parameters null");
-                validateSuccessfully = false;
-                return validateSuccessfully;
+                return false;
             }
             catch (Exception ex)
             {
@@ -862,9 +860,7 @@ namespace SyncAzureCloud.Core
                 if (!string.IsNullOrEmpty(attributesList["azure_simple_resource"]) && !string.IsNullOrEmpty(attributesList["id_name"]))
                 {
                     string resourceType = attributesList["azure_simple_resource"];
-                    string user = attributesList["id_name"];
-                    string jsonresult = azm.GetSimpleResourcesResponse(resourceType, bearerToken, subscriptionId);
-                    return jsonresult;
+                    return azm.GetSimpleResourcesResponse(resourceType, bearerToken, subscriptionId);
                 }
                 else
                 {
@@ -900,13 +896,10 @@ namespace SyncAzureCloud.Core
                 {
                     // A resource type of "-" is passed on as an empty string.
                     string resourceType = attributesList["azure_grouped_resource"] != "-" ? attributesList["azure_grouped_resource"] : "";
-                    string user = attributesList["id_name"];
                     string nestedList = attributesList["azure_nested_list"];
                     string requestStruct = attributesList["request_struct"];
-                    string jsonresult =
-                        azm.GetGroupedResourcesResponse(bearerToken, subscriptionId, resourceGroupName, resourceType, nestedList,
+                    return azm.GetGroupedResourcesResponse(bearerToken, subscriptionId, resourceGroupName, resourceType, nestedList,
                             nestedResourceName, requestStruct);
-                    return jsonresult;
                 }
                 else
                 {
@@ -989,12 +982,12 @@ namespace SyncAzureCloud.Core
                             localVal = SelectJsonNodeValue(resource, aJsonPath);
                         }
                     }
-                    catch (Newtonsoft.Json.JsonException e)
+                    catch (Newtonsoft.Json.JsonException)
                     {
                         cm.logger.log("ERROR", "CreateAttributes: The JSON Path attribute is empty for azure element with stereotype: " + mainAttributes["stereotype"] + ", please check and fill all the JSON Path attribute to sync the element");
                         continue;
                     }
-                    catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException e)
+                    catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)
                     {
                         cm.logger.log("ERROR", "CreateAttributes: The JSON Path attribute needs to specify an array position, for azure element with stereotype: " + mainAttributes["stereotype"] + ", please check and fill the JSON Path attribute to sync the element");
                         continue;
@@ -1126,12 +1119,12 @@ namespace SyncAzureCloud.Core
                             localTagVal = SelectJsonNodeValue(resource, tagJsonPath);
                         }
                     }
-                    catch (Newtonsoft.Json.JsonException e)
+                    catch (Newtonsoft.Json.JsonException)
                     {
                         cm.logger.log("DEBUG", "CreateTags: The JSON Path attribute is empty for azure element with stereotype: " + mainAttributes["stereotype"] + ", please check and fill all the JSON Path attribute to sync the element");
                         continue;
                     }
-                    catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException e)
+                    catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)
                     {
                         cm.logger.log("ERROR", "CreateTags: The JSON Path attribute needs to specify an array position, for azure element with stereotype: " + mainAttributes["stereotype"] + ", please check and fill the JSON Path attribute to sync the element");
                         continue;
@@ -1392,7 +1385,7 @@ namespace SyncAzureCloud.Core
                 TagValue tagSincCurrentStamp = new TagValue
                 {
                     Tag = tipoSincT,
-                    Value = (System.DateTime.Now).ToString(cm.DEFAULT_TIMESTAMP_FORMAT)
+                    Value = DateTime.Now.ToString(cm.DEFAULT_TIMESTAMP_FORMAT)
                 };
 
                 tags.Add(tagSincCurrentStamp);
@@ -1420,7 +1413,6 @@ namespace SyncAzureCloud.Core
                 // Later elements are appended to the path computed above.
                 if (counterElementsWritenToCsv == 1)
                 {
-                    csvPath = csvm.CSVPath(mainAttributes, counterCSV);
                     csvm.MakeFlatFile(csvPath);
                     csvm.WriteCSVTitles(elemento, csvPath, ";");
                 }
