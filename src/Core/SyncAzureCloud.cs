@@ -92,13 +92,13 @@ namespace SyncAzureCloud.Core
                 {
                     // The type is recognised by an exact substring of the raw JSON, with no space
                     // after the colon. Messages matching neither pattern are ignored.
-                    if (message.Contains("\"MessageType\":1"))
+                    if (message.Contains("\"MessageType\":" + (int)Message.Mode.GET_PARAMETERS_RESULT))
                     {
                         //this is a new configuration message - not used in this microservice
                         SyncConfiguration sCMsg = JsonConvert.DeserializeObject<SyncConfiguration>(message);
                         cm.logger.log("INFO", "ReaderSyncConfiguration - Stereotype: " + sCMsg.Stereotype + " and guid: " + sCMsg.Guid);
                     }
-                    else if (message.Contains("\"MessageType\":2"))
+                    else if (message.Contains("\"MessageType\":" + (int)Message.Mode.GET_PARAMETERS_LOGPULLER))
                     {
                         //the message has  SyncParameters to Manual execution
                         SyncParameters sPMsg = JsonConvert.DeserializeObject<SyncParameters>(message);
