@@ -87,12 +87,12 @@ namespace SyncAzureCloud.Core
             cm.logger.log("DEBUG", "start MakeCSVLine");
             String lineToStore = element.Name + separator + element.Type + separator + element.Stereotype + separator;
 
-            foreach (string hashTag in element.TagValuesKey)
+            foreach (string tagKey in element.TagValuesKey)
             {
                 string cell = "";
                 foreach (TagValue tagValue in element.TagValues)
                 {
-                    if (tagValue.Tag == hashTag)
+                    if (tagValue.Tag == tagKey)
                     {
                         cell = (String.IsNullOrEmpty(tagValue.Value) ? ValidateCSVValue(tagValue.Notes, separator) : ValidateCSVValue(tagValue.Value, separator));
                         break;
@@ -120,9 +120,9 @@ namespace SyncAzureCloud.Core
 
 
                 //tags: one cell per key, as in MakeCSVLine, whether or not a TagValue matches it
-                foreach (String hashTag in element.TagValuesKey)
+                foreach (String tagKey in element.TagValuesKey)
 				{
-                    elementLine += ValidateCSVValue(hashTag, separator) + separator;
+                    elementLine += ValidateCSVValue(tagKey, separator) + separator;
 				}
 				
 				elementLine = elementLine.Substring(0, elementLine.Length - 1);

@@ -243,20 +243,20 @@ namespace SyncAzureCloud.Core
                 field = field.Trim();
                 value = value.Trim();
 
-                bool dicionary = true;
+                bool isApiVersion = true;
                 switch (field)
                 {
                     case "CLIENT_TOKEN":
                         CLIENT_TOKEN = value;
-                        dicionary = false;
+                        isApiVersion = false;
                         break;
                     case "CLIENT_RESOURCES":
                         CLIENT_RESOURCES = value;
-                        dicionary = false;
+                        isApiVersion = false;
                         break;
                 }
 
-                if (dicionary)
+                if (isApiVersion)
                 {
                     // A repeated key overwrites, so the last occurrence wins, as in ProcessLine.
                     API_VERSIONS[field] = value;

@@ -34,7 +34,7 @@ namespace SyncAzureCloud.Core
             return connImpl.ExecuteQuery(sql, connection);
         }
 
-        public void ExecuteNonQueryMethods(IDbConnection connection, string sql)
+        public void ExecuteNonQuery(IDbConnection connection, string sql)
         {
             connImpl.ExecuteNonQuery(sql, connection);
         }

@@ -72,18 +72,18 @@ namespace SyncAzureCloud.Core
 
         IDataReader IDatabaseConnection.ExecuteQuery(string query, IDbConnection connection)
         {
-            var sqlConnection = connection as MySqlConnection;
+            var mySqlConnection = connection as MySqlConnection;
 
-            var sqlCommand = new MySqlCommand(query, sqlConnection);
+            var mySqlCommand = new MySqlCommand(query, mySqlConnection);
             // Raises the timeout from the 30-second default to 60 seconds.
-            sqlCommand.CommandTimeout = 60; //If the execution of the query executes a long time, it is better to stop instead of 30 seconds (default)
+            mySqlCommand.CommandTimeout = 60; //If the execution of the query executes a long time, it is better to stop instead of 30 seconds (default)
             try
             {
-                IDataReader sqlDataReader = sqlCommand.ExecuteReader();
+                IDataReader mySqlDataReader = mySqlCommand.ExecuteReader();
 
                 logger.log("DEBUG", "MySqlConnectionProvider Query database successful");
 
-                return sqlDataReader;
+                return mySqlDataReader;
             }
             catch (Exception e)
             {
@@ -154,9 +154,9 @@ namespace SyncAzureCloud.Core
                         cmd.Parameters.Add(dbParam);
                     }
 
-                    IDataReader MySqlDataReader = cmd.ExecuteReader();
+                    IDataReader mySqlDataReader = cmd.ExecuteReader();
                     logger.log("DEBUG", "MySqlConnectionProvider Query with parameters successful");
-                    return MySqlDataReader;
+                    return mySqlDataReader;
                 }
             }
             catch (Exception e)
