@@ -1,13 +1,7 @@
 using System;
 using System.ServiceProcess;
-using System.Threading;
-using RabbitMQ.Client;
-using RabbitMQ.Client.Events;
 using System.Timers;
 using SyncAzureCloud.Core;
-using SyncAzureCloud.Model;
-using System.Net.Http;
-using Newtonsoft.Json;
 using SyncAzureCloud.licensing;
 
 

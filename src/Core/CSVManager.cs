@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Security;
 using System.Collections.Generic;
-using System.Resources;
 using SyncAzureCloud.Model;
 
 namespace SyncAzureCloud.Core

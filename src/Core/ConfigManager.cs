@@ -2,8 +2,6 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
-using System.Dynamic;
 using System.IO;
 
 namespace SyncAzureCloud.Core

@@ -1,7 +1,4 @@
 using System;
-using MySql.Data.MySqlClient;
-using System.Data.SqlClient;
-using Npgsql;
         
 namespace SyncAzureCloud.Core
 {

@@ -1,8 +1,6 @@
 using SyncAzureCloud.Model;
 using Newtonsoft.Json;
 using System;
-using RabbitMQ.Client;
-using RabbitMQ.Client.Events;
 using System.IO.Compression;
 using System.IO;
 
