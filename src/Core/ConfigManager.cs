@@ -265,7 +265,7 @@ namespace SyncAzureCloud.Core
         private void GetAzureConnectionElements(string pathtext)
 
         {
-            string fileJsonText = System.IO.File.ReadAllText(pathtext);
+            string fileJsonText = File.ReadAllText(pathtext);
             // Without a target type this gives an untyped JSON token, so callers must navigate
             // CONNECTIONS dynamically.
             CONNECTIONS = JsonConvert.DeserializeObject(fileJsonText);
@@ -313,7 +313,7 @@ namespace SyncAzureCloud.Core
         public static void CopyData(string oldConfigFilePath, string newConfigFilePath)
         {
             // Read the config files
-            String[] oldConfigLines = System.IO.File.ReadAllLines(oldConfigFilePath);
+            String[] oldConfigLines = File.ReadAllLines(oldConfigFilePath);
             Dictionary<String, String> oldConfigProps = new Dictionary<String, String>();
            
             foreach (String line in oldConfigLines)
@@ -335,7 +335,7 @@ namespace SyncAzureCloud.Core
             }
 
             // Read the new config file as a array of strings:
-            String[] newConfigLines = System.IO.File.ReadAllLines(newConfigFilePath);
+            String[] newConfigLines = File.ReadAllLines(newConfigFilePath);
             List<String> newContent = new List<String>();
             foreach (String line in newConfigLines)
             {
@@ -366,7 +366,7 @@ namespace SyncAzureCloud.Core
             }
 
             // Over write the new properties file with the new value
-            System.IO.File.WriteAllLines(newConfigFilePath, newContent);
+            File.WriteAllLines(newConfigFilePath, newContent);
         }
     }
 }

@@ -259,7 +259,7 @@ namespace SyncAzureCloud.Core
             // Truncated to the hour, e.g. 14:47 becomes 14:00. This is the value later written as
             // "Last read at", so all schedule arithmetic works on whole hours.
             DateTime currentTimestamp = new DateTime(timeNow.Year, timeNow.Month, timeNow.Day, timeNow.Hour, 0, 0);
-            Dictionary<string, System.DateTime> listresponse = new Dictionary<string, System.DateTime>();
+            Dictionary<string, DateTime> listresponse = new Dictionary<string, DateTime>();
             // When "Last read at" is empty this stays DateTime.MinValue. The caller then relies on
             // the empty-string test rather than on this value.
             DateTime tempTime = new DateTime();
@@ -441,7 +441,7 @@ namespace SyncAzureCloud.Core
         private bool SyncInstance(string guid, DatabaseManager dbm, string bearerToken, string tipo, string idName)
         {
             cm.logger.log("DEBUG", "start SyncInstance");
-            System.Data.IDbConnection connection = dbm.GetDatabaseConnection(cm.DB_CONNECTION_STRING);
+            IDbConnection connection = dbm.GetDatabaseConnection(cm.DB_CONNECTION_STRING);
             // We Get all the element attibutes to evaluate
             try
             {
@@ -542,7 +542,7 @@ namespace SyncAzureCloud.Core
         {
             cm.logger.log("DEBUG", "start SetExecutionTime");
             string executeDateStr = executeDate.ToString(cm.DEFAULT_TIMESTAMP_FORMAT);
-            System.Data.IDbConnection connection = dbm.GetDatabaseConnection(cm.DB_CONNECTION_STRING);
+            IDbConnection connection = dbm.GetDatabaseConnection(cm.DB_CONNECTION_STRING);
             try
             {
                 string query = "UPDATE t_objectproperties SET Value = @value WHERE Property = 'Last read at' AND " +
@@ -581,7 +581,7 @@ namespace SyncAzureCloud.Core
         /// <param name="dbm">object Databasemanager instance for instance of the database manager </param>
         /// <param name="tipo">string used in the type of the azure active element. simple or grouped</param>
         /// <returns></returns>
-        private Dictionary<string, string> GetMainItemAttributes(System.Data.IDbConnection con, string ea_guid, DatabaseManager dbm, string tipo)
+        private Dictionary<string, string> GetMainItemAttributes(IDbConnection con, string ea_guid, DatabaseManager dbm, string tipo)
         {
             cm.logger.log("DEBUG", "start GetMainItemAttributes");
             string query = "";
@@ -1184,7 +1184,7 @@ namespace SyncAzureCloud.Core
                             {
                                 // DateTime.Parse uses the current culture, so day/month order in
                                 // the source text follows the culture of the host.
-                                DateTime tagDate = System.DateTime.Parse(localTagVal);
+                                DateTime tagDate = DateTime.Parse(localTagVal);
                                 if (tagStoreNotesIn == "True")
                                 {
                                     tag.Notes = tagPrefix + tagDate.ToString(tagSpecDateFormat) + tagSuffix;
@@ -1214,7 +1214,7 @@ namespace SyncAzureCloud.Core
                             {
                                 // A Unix timestamp is a number of seconds since 1970-01-01 UTC, given
                                 // in local time like the dates DateTime.Parse reads.
-                                DateTime tagDate = tagType == "Unix timestamp" ? DateTimeOffset.FromUnixTimeSeconds(long.Parse(localTagVal)).LocalDateTime : System.DateTime.Parse(localTagVal);
+                                DateTime tagDate = tagType == "Unix timestamp" ? DateTimeOffset.FromUnixTimeSeconds(long.Parse(localTagVal)).LocalDateTime : DateTime.Parse(localTagVal);
                                 if (tagStoreNotesIn == "True")
                                 {
                                     tag.Notes = tagPrefix + tagDate.ToString(tagSpecDateFormat) + tagSuffix;
