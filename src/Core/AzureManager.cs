@@ -17,7 +17,7 @@ namespace SyncAzureCloud.Core
             this.cm = cm;
         }
 
-        private RestClient InitConfigRequest(string clientType)
+        private RestClient InitConfigRequest(string baseUrl)
         {
             cm.logger.log("DEBUG", "start Azm-InitConfigRequest");
             try
@@ -25,7 +25,7 @@ namespace SyncAzureCloud.Core
                 // ThrowOnAnyError makes Execute throw on transport or HTTP failures instead of
                 // only setting fields on the response, which is why the callers catch
                 // HttpRequestException. MaxTimeout is in milliseconds: 20000 gives 20 seconds.
-                return new RestClient(new RestClientOptions(clientType)
+                return new RestClient(new RestClientOptions(baseUrl)
                 {
                     ThrowOnAnyError = true,
                     MaxTimeout = 20000

@@ -1364,7 +1364,7 @@ namespace SyncAzureCloud.Core
             counterElementsFindDB++;
             List<string> TagPackURLValue = new List<string>();
             Dictionary<string, string> tempUrl = new Dictionary<string, string>();
-            string tipoSincT = mainAttributes["sync_timestamp"]; //Almacena el guid del tag value si existe
+            string syncTimestampTag = mainAttributes["sync_timestamp"]; //Almacena el guid del tag value si existe
             // Key lists and tags are reset for each resource so values from a previous item are
             // not carried over.
             elemento.TagValuesKey = new List<string>();
@@ -1380,11 +1380,11 @@ namespace SyncAzureCloud.Core
             tempUrl = tagsResult.Item2;
 
             //When sync with an specific rhythm is required Add the tag sync timestamp
-            if (!string.IsNullOrEmpty(tipoSincT))
+            if (!string.IsNullOrEmpty(syncTimestampTag))
             {
                 TagValue tagSincCurrentStamp = new TagValue
                 {
-                    Tag = tipoSincT,
+                    Tag = syncTimestampTag,
                     Value = DateTime.Now.ToString(cm.DEFAULT_TIMESTAMP_FORMAT)
                 };
 
